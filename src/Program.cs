@@ -66,14 +66,14 @@ namespace PassiveTrafficDetect {
                 PCANLight.Write(
                 channel == 2 ? HardwareType.USB_2CH : HardwareType.USB_1CH,
                 xMsg);
+            }
 
 
-                if (channel == 2) {
-                    PCAN_2USB.Close();
-                }
-                else {
-                    PCAN_USB.Close();
-                }
+            if (channel == 2) {
+                PCAN_2USB.Close();
+            }
+            else {
+                PCAN_USB.Close();
             }
             return i;
         }
@@ -126,6 +126,9 @@ namespace PassiveTrafficDetect {
                         }
                         else if (currentBaudRate == "1000") {
                             br = Baudrates.BAUD_1M;
+                        }
+                        else {
+                            continue;
                         }
                         /* end new PCAN BAUD rate setting */
 

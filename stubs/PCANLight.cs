@@ -13,7 +13,7 @@ namespace Peak.Can.Light {
         BAUD_125K = 125, BAUD_250K = 250, BAUD_500K = 500, BAUD_1M = 1000
     }
 
-    public enum CANResult { ERR_OK, ERR_RCVEMPTY, ERR_NOADAPTER }
+    public enum CANResult { ERR_OK, ERR_RCVEMPTY, ERR_NOADAPTER, ERR_HWINUSE }
 
     public enum MsgTypes : byte { MSGTYPE_EXTENDED = 2 }
 
@@ -43,6 +43,10 @@ namespace Peak.Can.Light {
         private static readonly Dictionary<HardwareType, Queue<TCLightMsg>> received = new();
 
         internal static CANResult Open(HardwareType hw, ushort baudrate) {
+            /* An adapter still open keeps its rate and frames until Close */
+            if (received.ContainsKey(hw)) {
+                return CANResult.ERR_HWINUSE;
+            }
             string bus = Environment.GetEnvironmentVariable(hw == HardwareType.USB_1CH ? "PCAN_USB_1CH" : "PCAN_USB_2CH");
             if (string.IsNullOrEmpty(bus)) {
                 return CANResult.ERR_NOADAPTER;

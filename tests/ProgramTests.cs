@@ -38,7 +38,7 @@ namespace PassiveTrafficDetect.Tests {
 
         [Fact]
         public void ChannelTwoScansTheTwoChannelAdapterOnly() {
-            var (output, err) = Run("-channel 2 -br 500", "PCAN_USB_2CH", "BAUD_500K", TwoFrames);
+            var (output, err) = Run("-channel 2 -br 250,500", "PCAN_USB_2CH", "BAUD_500K", TwoFrames);
             Assert.Equal("500", output);
             Assert.Contains("USB_2CH " + Request, err);
 
