@@ -10,8 +10,7 @@ namespace PassiveTrafficDetect {
         /// and any other value uses the one-channel adapter.
         /// </summary>
         private static int CountMsg(int channel, Baudrates thisBaudRate) {
-            CANResult retPCAN;
-            retPCAN = channel == 2 ? PCAN_2USB.Init((ushort)thisBaudRate, 0) : PCAN_USB.Init((ushort)thisBaudRate, 0);
+            _ = channel == 2 ? PCAN_2USB.Init((ushort)thisBaudRate, 0) : PCAN_USB.Init((ushort)thisBaudRate, 0);
 
             /* Timeout counter */
             int timeOutWatch = 60;
@@ -51,7 +50,7 @@ namespace PassiveTrafficDetect {
 
                 TCLightMsg xMsg = new TCLightMsg();
                 xMsg.ID = 0x18DFFF01;
-                xMsg.Len = Convert.ToByte(8);
+                xMsg.Len = 8;
                 xMsg.MsgType = MsgTypes.MSGTYPE_EXTENDED;
                 xMsg.Data[0] = 0x3F;
                 xMsg.Data[1] = 0xFF;
