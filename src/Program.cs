@@ -16,7 +16,7 @@ namespace PassiveTrafficDetect {
             int timeOutWatch = 60;
             int i = 0;
 
-            /* Read temporary TVData structure */
+            /* Read temporary TCLightMsg structure */
             TCLightMsg m;
 
             /* Compute all messages on bus */
